@@ -2,6 +2,7 @@ using Microsoft.VisualBasic;
 using System;
 using System.Globalization;
 using System.IO;
+using System.Xml;
 
 namespace iCalLibrary
 {
@@ -25,6 +26,7 @@ namespace iCalLibrary
 
             bool IsParsingEvent = false;            // Flag indicates whether the parser is currently going through
                                                     // the VEVENT part of the calendar
+            bool IsParsingReminder = false;         // Likewise for the VALARM part of an event
             iCalEvent Event = new iCalEvent();      // Updates the Event as we traverse the file
 
             iCalReminder Reminder = new iCalReminder(); // Updates the Reminder as we traverse
@@ -62,6 +64,7 @@ namespace iCalLibrary
                                 break;
                             case "VALARM":
                                 Reminder = new iCalReminder();
+                                IsParsingReminder = true;
                                 break;
                         }
                         break;
@@ -73,11 +76,12 @@ namespace iCalLibrary
                                 Events.Add(Event);
                                 IsParsingEvent = false;
                                 break;
-                            // The finished reminder is attached to whichever event is current, so
-                            // a VALARM block is expected inside its VEVENT; a later VALARM in the
-                            // same event replaces the earlier one.
+                            // The finished reminder is attached to the event being parsed; a later
+                            // VALARM in the same event replaces the earlier one.
                             case "VALARM":
-                                Event.Reminder = Reminder;
+                                if (IsParsingEvent)
+                                    Event.Reminder = Reminder;
+                                IsParsingReminder = false;
                                 // Cleared so the reminder just attached is not reused;
                                 // BEGIN:VALARM makes a fresh one.
                                 Reminder = null;
@@ -87,12 +91,12 @@ namespace iCalLibrary
 
                     case "UID":
                         if (IsParsingEvent)
-                            Event.UID = CurrentLine.Split(":".ToCharArray())[1];
+                            Event.UID = CurrentLine.Split(":".ToCharArray(), 2)[1];
                         break;
 
-                    // RRULE is not checked against IsParsingEvent, so it always applies to the
-                    // most recently created Event object, even outside a VEVENT.
                     case "RRULE":
+                        if (IsParsingEvent == false)
+                            break;
                         Event.IsRecurring = true;
 
                         string[] argsrRRULE = CurrentLine.Split(":".ToCharArray())[1].Split(";".ToCharArray());
@@ -121,9 +125,9 @@ namespace iCalLibrary
                                     break;
                                 case "UNTIL":
                                     // Only the first 13 characters are read, so seconds and any
-                                    // trailing zone letter are dropped; a value shorter than 13
-                                    // characters throws ArgumentOutOfRangeException.
-                                    YYYYMMDDTHHMM = val.Substring(0, 13);
+                                    // trailing zone letter are dropped; a date-only value reads
+                                    // as that date at 00:00.
+                                    YYYYMMDDTHHMM = (val + "T0000").Substring(0, 13);
                                     Event.Recurrence.Until = new DateTime(
                                         Convert.ToInt32(YYYYMMDDTHHMM.Substring(0, 4)),
                                         Convert.ToInt32(YYYYMMDDTHHMM.Substring(4, 2)),
@@ -142,17 +146,36 @@ namespace iCalLibrary
                         break;
                     case "SUMMARY":
                         if (IsParsingEvent)
-                            Event.Subject = CurrentLine.Split(":".ToCharArray())[1];
+                            Event.Subject = CurrentLine.Split(":".ToCharArray(), 2)[1];
                         break;
 
                     case "DESCRIPTION":
-                        if (IsParsingEvent)
-                            Event.Body = CurrentLine.Split(":".ToCharArray())[1];
+                        if (IsParsingReminder)
+                            Reminder.Description = CurrentLine.Split(":".ToCharArray(), 2)[1];
+                        else if (IsParsingEvent)
+                            Event.Body = CurrentLine.Split(":".ToCharArray(), 2)[1];
+                        break;
+
+                    case "ACTION":
+                        if (IsParsingReminder)
+                            Reminder.Display = CurrentLine.Split(":".ToCharArray())[1] == "DISPLAY";
+                        break;
+
+                    case "TRIGGER":
+                        // A duration such as "-PT15M" or "-P1W"; an absolute date-time trigger is
+                        // not read.
+                        if (IsParsingReminder && CurrentLine.Contains("VALUE=DATE-TIME") == false)
+                        {
+                            string Duration = CurrentLine.Split(":".ToCharArray())[1];
+                            Reminder.Trigger = Duration.EndsWith("W")
+                                ? XmlConvert.ToTimeSpan(Duration.Replace("W", "D")) * 7
+                                : XmlConvert.ToTimeSpan(Duration);
+                        }
                         break;
 
                     case "LOCATION":
                         if (IsParsingEvent)
-                            Event.Location = CurrentLine.Split(":".ToCharArray())[1];
+                            Event.Location = CurrentLine.Split(":".ToCharArray(), 2)[1];
                         break;
 
                     case "DTSTART":
@@ -162,8 +185,9 @@ namespace iCalLibrary
                             // "20240315T0930", characters 0-3 give year 2024, 4-5 month 03, 6-7
                             // day 15, index 8 is the 'T', 9-10 hour 09 and 11-12 minute 30.
                             // Seconds are always set to 0, and a date-only value of 8 characters
-                            // throws.
-                            YYYYMMDDTHHMM = CurrentLine.Split(":".ToCharArray())[1].Substring(0, 13);
+                            // reads as that date at 00:00 and makes the event all-day.
+                            Event.IsAllDay = CurrentLine.Split(":".ToCharArray())[1].Length == 8;
+                            YYYYMMDDTHHMM = (CurrentLine.Split(":".ToCharArray())[1] + "T0000").Substring(0, 13);
                             Event.Start = new DateTime(
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(0, 4)),
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(4, 2)),
@@ -176,7 +200,7 @@ namespace iCalLibrary
                     case "DTEND":
                         if (IsParsingEvent)
                         {
-                            YYYYMMDDTHHMM = CurrentLine.Split(":".ToCharArray())[1].Substring(0, 13);
+                            YYYYMMDDTHHMM = (CurrentLine.Split(":".ToCharArray())[1] + "T0000").Substring(0, 13);
                             Event.End = new DateTime(
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(0, 4)),
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(4, 2)),
