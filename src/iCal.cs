@@ -36,7 +36,7 @@ namespace iCalLibrary
             string YYYYMMDDTHHMM;
 
             // Get the file's data to import
-            StreamReader objStreamReader = new StreamReader(FileName);
+            using StreamReader objStreamReader = new StreamReader(FileName);
 
             // Keep the name of the file that was loaded
             iCalFileName = FileName;
@@ -46,6 +46,9 @@ namespace iCalLibrary
             {
                 // read in the line from the file
                 CurrentLine = objStreamReader.ReadLine();
+                // A line that starts with a space or tab continues the one before it
+                while (objStreamReader.Peek() == ' ' || objStreamReader.Peek() == '\t')
+                    CurrentLine += objStreamReader.ReadLine().Substring(1);
 
                 // Items can come in any order so we'll select on the variable name
                 Variable = CurrentLine.Split(":".ToCharArray())[0].Split(";".ToCharArray())[0];
@@ -124,9 +127,8 @@ namespace iCalLibrary
                                     Event.Recurrence.ByDay = val;
                                     break;
                                 case "UNTIL":
-                                    // Only the first 13 characters are read, so seconds and any
-                                    // trailing zone letter are dropped; a date-only value reads
-                                    // as that date at 00:00.
+                                    // Only the first 13 characters are read, so seconds are
+                                    // dropped; a date-only value reads as that date at 00:00.
                                     YYYYMMDDTHHMM = (val + "T0000").Substring(0, 13);
                                     Event.Recurrence.Until = new DateTime(
                                         Convert.ToInt32(YYYYMMDDTHHMM.Substring(0, 4)),
@@ -134,6 +136,7 @@ namespace iCalLibrary
                                         Convert.ToInt32(YYYYMMDDTHHMM.Substring(6, 2)),
                                         Convert.ToInt32(YYYYMMDDTHHMM.Substring(9, 2)),
                                         Convert.ToInt32(YYYYMMDDTHHMM.Substring(11, 2)), 0);
+                                    Event.Recurrence.Until = ToLocalTime(Event.Recurrence.Until, val);
                                     break;
                                 case "BYMONTHDAY":
                                     Event.Recurrence.ByMonthDay = Convert.ToInt32(val);
@@ -166,7 +169,7 @@ namespace iCalLibrary
                         // not read.
                         if (IsParsingReminder && CurrentLine.Contains("VALUE=DATE-TIME") == false)
                         {
-                            string Duration = CurrentLine.Split(":".ToCharArray())[1];
+                            string Duration = CurrentLine.Split(":".ToCharArray())[1].TrimStart('+');
                             Reminder.Trigger = Duration.EndsWith("W")
                                 ? XmlConvert.ToTimeSpan(Duration.Replace("W", "D")) * 7
                                 : XmlConvert.ToTimeSpan(Duration);
@@ -185,7 +188,8 @@ namespace iCalLibrary
                             // "20240315T0930", characters 0-3 give year 2024, 4-5 month 03, 6-7
                             // day 15, index 8 is the 'T', 9-10 hour 09 and 11-12 minute 30.
                             // Seconds are always set to 0, and a date-only value of 8 characters
-                            // reads as that date at 00:00 and makes the event all-day.
+                            // reads as that date at 00:00 and makes the event all-day. A UTC or
+                            // TZID time is then converted to local time.
                             Event.IsAllDay = CurrentLine.Split(":".ToCharArray())[1].Length == 8;
                             YYYYMMDDTHHMM = (CurrentLine.Split(":".ToCharArray())[1] + "T0000").Substring(0, 13);
                             Event.Start = new DateTime(
@@ -194,6 +198,7 @@ namespace iCalLibrary
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(6, 2)),
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(9, 2)),
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(11, 2)), 0);
+                            Event.Start = ToLocalTime(Event.Start, CurrentLine);
                         }
                         break;
 
@@ -207,14 +212,27 @@ namespace iCalLibrary
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(6, 2)),
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(9, 2)),
                                 Convert.ToInt32(YYYYMMDDTHHMM.Substring(11, 2)), 0);
+                            Event.End = ToLocalTime(Event.End, CurrentLine);
                         }
                         break;
                 }
             }
 
-            // Not reached if parsing throws, so in that case the file stays open until the reader
-            // is collected.
             objStreamReader.Close();
+        }
+
+        // A time whose value ends in 'Z' is UTC and one with a TZID parameter is in that zone; either
+        // is converted to local time. Any other, or one in a zone not known here or skipped there by
+        // a clock change, stays as written.
+        static DateTime ToLocalTime(DateTime Time, string Line)
+        {
+            if (Line.EndsWith("Z"))
+                return DateTime.SpecifyKind(Time, DateTimeKind.Utc).ToLocalTime();
+            int At = Line.IndexOf(";TZID=");
+            if (At >= 0 && TimeZoneInfo.TryFindSystemTimeZoneById(Line.Substring(At + 6).Split(";:".ToCharArray())[0], out TimeZoneInfo Zone)
+                && Zone.IsInvalidTime(Time) == false)
+                return TimeZoneInfo.ConvertTime(Time, Zone, TimeZoneInfo.Local);
+            return Time;
         }
 
         public class iCalEvent

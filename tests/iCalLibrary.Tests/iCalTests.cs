@@ -41,8 +41,10 @@ namespace iCalLibrary.Tests
             Assert.Equal("Standup", first.Subject);
             Assert.Equal("Daily", first.Body);
             Assert.Equal("Room 1", first.Location);
-            Assert.Equal(new DateTime(2024, 3, 15, 9, 30, 0), first.Start);
-            Assert.Equal(new DateTime(2024, 3, 15, 9, 45, 0), first.End);
+            // TZID and UTC times come back as local time at the same instant.
+            Assert.Equal(new DateTime(2024, 3, 15, 8, 30, 0), first.Start.ToUniversalTime());
+            Assert.Equal(new DateTime(2024, 3, 15, 9, 45, 0), first.End.ToUniversalTime());
+            Assert.Equal(DateTimeKind.Local, first.End.Kind);
             Assert.False(first.IsAllDay);
             Assert.Equal("b@x", ((iCal.iCalEvent)cal.Events[2]).UID);
 
@@ -66,7 +68,8 @@ namespace iCalLibrary.Tests
             Assert.Equal(2, r.Recurrence.Interval);
             Assert.Equal(5, r.Recurrence.Count);
             Assert.Equal("MO,WE", r.Recurrence.ByDay);
-            Assert.Equal(new DateTime(2024, 12, 31, 23, 59, 0), r.Recurrence.Until);
+            Assert.Equal(new DateTime(2024, 12, 31, 23, 59, 0), r.Recurrence.Until.ToUniversalTime());
+            Assert.Equal(DateTimeKind.Local, r.Recurrence.Until.Kind);
             Assert.Equal(15, r.Recurrence.ByMonthDay);
             Assert.Equal(6, r.Recurrence.ByMonth);
 
@@ -96,6 +99,7 @@ namespace iCalLibrary.Tests
 
         [Theory]
         [InlineData("TRIGGER:-P1W", -7 * 24 * 60)]
+        [InlineData("TRIGGER;RELATED=END:+PT5M", 5)]
         [InlineData("TRIGGER;VALUE=DATE-TIME:20240315T090000Z", 0)]
         public void ReadsTriggerDurationsAndSkipsAbsoluteTriggers(string trigger, int minutes)
         {
@@ -119,7 +123,7 @@ namespace iCalLibrary.Tests
         public void KeepsAllTextAfterTheFirstColon()
         {
             var ev = Only(Load("BEGIN:VEVENT", "UID:urn:uuid:1", "SUMMARY:Review: Q3 plan",
-                "DESCRIPTION:Agenda: 1. Budget", "LOCATION:https://meet.example.com/x", "END:VEVENT"));
+                "DESCRIPTION:Agenda: 1. Bud", " get", "LOCATION:https://meet.example.com/x", "END:VEVENT"));
             Assert.Equal("urn:uuid:1", ev.UID);
             Assert.Equal("Review: Q3 plan", ev.Subject);
             Assert.Equal("Agenda: 1. Budget", ev.Body);
