@@ -79,8 +79,9 @@ namespace iCalLibrary
                                 Events.Add(Event);
                                 IsParsingEvent = false;
                                 break;
-                            // The finished reminder is attached to the event being parsed; a later
-                            // VALARM in the same event replaces the earlier one.
+                            // The finished reminder is attached to whichever event is current, so
+                            // a VALARM block is expected inside its VEVENT; a later VALARM in the
+                            // same event replaces the earlier one.
                             case "VALARM":
                                 if (IsParsingEvent)
                                     Event.Reminder = Reminder;
