@@ -17,9 +17,6 @@ namespace iCalLibrary
 
         public void LoadiCal(string FileName)
         {
-            System.Globalization.DateTimeFormatInfo dtfi = new System.Globalization.DateTimeFormatInfo();
-            dtfi.FullDateTimePattern = "yyyyMMddTHHmm";
-
             // Remove existing events from any previously loaded
             // Calendar
             Events = new Collection();
