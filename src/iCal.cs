@@ -54,7 +54,7 @@ namespace iCalLibrary
                     case "BEGIN":
                         // Assumes the line has a ':'; "BEGIN" alone would throw
                         // IndexOutOfRangeException.
-                        switch (CurrentLine.Split(":".ToCharArray())[1].ToString())
+                        switch (CurrentLine.Split(":".ToCharArray())[1])
                         {
                             case "VEVENT":
                                 // A fresh object per event, since each one added to Events is kept
@@ -70,7 +70,7 @@ namespace iCalLibrary
                         break;
 
                     case "END":
-                        switch (CurrentLine.Split(":".ToCharArray())[1].ToString())
+                        switch (CurrentLine.Split(":".ToCharArray())[1])
                         {
                             case "VEVENT":
                                 Events.Add(Event);
