@@ -100,10 +100,10 @@ namespace iCalLibrary
                             break;
                         Event.IsRecurring = true;
 
-                        string[] argsrRRULE = CurrentLine.Split(":".ToCharArray())[1].Split(";".ToCharArray());
-                        for (int x = 0; x < argsrRRULE.Length; x++)
+                        string[] argsRRULE = CurrentLine.Split(":".ToCharArray())[1].Split(";".ToCharArray());
+                        for (int x = 0; x < argsRRULE.Length; x++)
                         {
-                            var arg = argsrRRULE[x];
+                            var arg = argsRRULE[x];
                             var key = arg.Split("=".ToCharArray())[0];
                             // Every part of the rule must contain '='; a part without one makes
                             // the index [1] throw.
